@@ -48,8 +48,8 @@ namespace AutoStack.App
                 if (e.Property == RangeBase.ValueProperty)
                     RequestFrame((int)FrameSlider.Value);
             };
-            OverlayCheck.IsCheckedChanged += (_, _) => { if (CurrentView == ViewKind.Source) Render(); };
-            FullFrameCheck.IsCheckedChanged += (_, _) => { if (CurrentView == ViewKind.Source) Render(); };
+            OverlayCheck.IsCheckedChanged += (_, _) => { if (CurrentView == ViewKind.Preview) Render(); };
+            FullFrameCheck.IsCheckedChanged += (_, _) => { if (CurrentView == ViewKind.Preview) Render(); };
             MoonCheck.IsCheckedChanged += (_, _) => { if (result != null) Render(); };
             FitButton.Click += (_, _) => Fit();
             OneButton.Click += (_, _) => ZoomSlider.Value = 1;
@@ -92,7 +92,7 @@ namespace AutoStack.App
                 UseSuggestButton.IsEnabled = false;
                 _ = AnalyzeVideo(videoPath);
                 // The markers jump to a new place, so the green frame is stale too.
-                if (CurrentView == ViewKind.Source) Render();
+                if (CurrentView == ViewKind.Preview) Render();
             };
             UseSuggestButton.Click += (_, _) =>
             {
@@ -290,7 +290,7 @@ namespace AutoStack.App
                     try { LoadParams(sidecar); } finally { openingVideo = false; }
                 }
 
-                SetViews(ViewKind.Source);
+                SetViews(ViewKind.Preview);
                 fitPending = true;
                 StageText.Text = Localizer.T("Pronto");
                 // AnalyzeVideo catches its own errors and cancellation, so discarding the task
@@ -349,7 +349,7 @@ namespace AutoStack.App
                 Log(a.Surface
                     ? Localizer.F("Analisi: superficie{0}, allineati {1} fotogrammi su {2}", auto, a.Frames.Count, a.FramesRead)
                     : Localizer.F("Analisi: pianeta in {0} fotogrammi su {1}", a.Frames.Count, a.FramesRead));
-                if (CurrentView == ViewKind.Source) Render();
+                if (CurrentView == ViewKind.Preview) Render();
                 // The point range counts the frames of *this* video, so tie it to the real count.
                 if (a.FramesRead > 0)
                 {

@@ -6,10 +6,10 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
-using AutoStack.Core;
 using AutoStack.Processing;
 using OpenCvSharp;
 using System.Text.Json;
+using Window = Avalonia.Controls.Window;
 
 namespace AutoStack.App;
 
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
     /// Appends one image's black and white points, the 0.5th and 99.99th percentiles, so a few
     /// extreme pixels don't set the range.
     /// </summary>
-    static void AddPercentiles(Mat m, ref IntensityBounds a)
+    internal static void AddPercentiles(Mat m, ref IntensityBounds a)
     {
         using var f = MatUtil.ToFloat(m);
         a.lows.Add(MatUtil.PercentileAll(f, 0.5));

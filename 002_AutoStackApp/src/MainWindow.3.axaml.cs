@@ -107,10 +107,10 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Every view other than Frame, Quality and BestFrame counts as a stack view.
+    /// Every view other than Preview, Quality and BestFrame counts as a stack view.
     /// </summary>
     static bool IsStackView(ViewKind v)
-        => v != ViewKind.Frame && v != ViewKind.Quality && v != ViewKind.BestFrame;
+        => v != ViewKind.Preview && v != ViewKind.Quality && v != ViewKind.BestFrame;
 
     /// <summary>
     /// Disegna i cerchi delle lune trovate, con il loro numero, sulla striscia

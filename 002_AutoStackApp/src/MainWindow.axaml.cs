@@ -7,12 +7,12 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
-using AutoStack.Core;
 using AutoStack.IO;
 using AutoStack.Pipeline;
 using OpenCvSharp;
 using AvaloniaBitmap = Avalonia.Media.Imaging.Bitmap;
 using AvaloniaPixelFormat = Avalonia.Platform.PixelFormat;
+using Window = Avalonia.Controls.Window;
 
 namespace AutoStack.App;
 

@@ -16,6 +16,7 @@ using OpenCvSharp;
 using AutoStack.IO;
 using AutoStack.Pipeline;
 using AutoStack.Processing;
+using Window = Avalonia.Controls.Window;
 
 namespace AutoStack.App
 {
@@ -184,7 +185,7 @@ namespace AutoStack.App
             v is ViewKind.DewarpSharp or ViewKind.ClassicSharp
                 or ViewKind.BestSharp or ViewKind.Compare;
 
-        private void SetViews(IEnumerable<ViewKind> list)
+        private void SetViews(params IEnumerable<ViewKind> list)
         {
             views.Clear();
             views.AddRange(list);

@@ -1,7 +1,5 @@
 using OpenCvSharp;
 using AutoStack;
-using AutoStack.Imaging;
-using AutoStack.Tracking;
 
 namespace AutoStack.Processing;
 

@@ -52,7 +52,7 @@ public static class MatUtil
 
     /// Nearest-rank percentile of the pixel values, optionally
     /// restricted to a mask, subsampled by `stride`.
-    public static float Percentile(Mat m, double p, Mat? mask = null, int stride = 1)
+    public static float Percentile(this Mat m, double p, Mat? mask = null, int stride = 1)
     {
         var a = ToFloatArray(m);
         var mk = mask != null ? ToByteArray(mask) : null;
@@ -129,7 +129,7 @@ public static class MatUtil
     }
 
     /// A percentile computed on a subsample of the (float32) image.
-    public static float PercentileAll(Mat img, double p)
+    public static float PercentileAll(this Mat img, double p)
     {
         // Both branches clone, so the input is never reshaped or modified.
         using var f = img.IsContinuous() ? img.Clone() : img.Clone();
@@ -159,7 +159,7 @@ public static class MatUtil
     /// </summary>
     public static double Mean(Mat m, Mat? mask = null) => Cv2.Mean(m, mask ?? new Mat()).Val0;
 
-    public static Mat Blur(Mat m, double sigma)
+    public static Mat Blur(this Mat m, double sigma)
     {
         var o = new Mat();
         // An empty kernel size lets OpenCV derive the size from sigma.
@@ -168,7 +168,7 @@ public static class MatUtil
     }
 
     /// A float32 gray image (luminance if colour) from any input.
-    public static Mat ToGray32(Mat img)
+    public static Mat ToGray32(this Mat img)
     {
         var f = new Mat();
         if (img.Channels() == 1)
@@ -185,7 +185,7 @@ public static class MatUtil
     }
 
     /// A float32 copy of any input, channels preserved.
-    public static Mat ToFloat(Mat img)
+    public static Mat ToFloat(this Mat img)
     {
         var f = new Mat();
         img.ConvertTo(f, MatType.MakeType(MatType.CV_32F, img.Channels()));
