@@ -40,9 +40,12 @@ public static class QualityChart
         const int W = 900, H = 360, left = 40, right = 16, top = 30, bottom = 36;
         var img = new Mat(H, W, MatType.CV_8UC3, new Scalar(16, 13, 11));
         int n = Math.Max(analysis.FramesRead, analysis.Frames.Count > 0 ? analysis.Frames.Max(f => f.Index) + 1 : 1);
-        double qMax = analysis.Frames.Count > 0 ? Math.Max(1e-12, analysis.Frames.Max(f => f.Quality)) : 1;
+        double qMax = analysis.Frames.Count > 0 ? analysis.Frames.Max(f => f.Quality) : 1;
+        double qMin = analysis.Frames.Count > 0 ? analysis.Frames.Min(f => f.Quality) : 0;
+        // The axis starts a little below the worst frame, so small differences stay visible.
+        double q0 = qMin - 0.1 * (qMax - qMin), qSpan = Math.Max(1e-12, qMax - q0);
         int X(int i) => left + (int)Math.Round((double)i / Math.Max(1, n - 1) * (W - left - right));
-        int Y(double q) => H - bottom - (int)Math.Round(Math.Max(0, q) / qMax * (H - top - bottom));
+        int Y(double q) => H - bottom - (int)Math.Round((q - q0) / qSpan * (H - top - bottom));
 
         int end = last < 0 ? n - 1 : Math.Min(last, n - 1);
         Cv2.Rectangle(img, new Point(X(first), top), new Point(X(end), H - bottom), new Scalar(50, 40, 30), -1);

@@ -80,6 +80,27 @@ public class AppTests
         Assert.Equal(1.25, zoom.Value, 6);
         Click(w, "FitButton");
         Assert.True(zoom.Value > 2);   // a small stack fits well above 1:1
+        Get<CheckBox>(w, "PixelCheck").IsChecked = true;
+        Assert.Equal(Avalonia.Media.Imaging.BitmapInterpolationMode.None, Avalonia.Media.RenderOptions.GetBitmapInterpolationMode(Get<Image>(w, "View")));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void WholeFrameStackFindsAndMarksTheMoon()
+    {
+        var path = Synthetic.PlanetSer(Synthetic.TempDir(), count: 20);
+        var w = Open(path);
+        WaitFor(() => Get<TextBlock>(w, "SuggestText").Text!.StartsWith("20 fotogrammi validi"));
+        Get<CheckBox>(w, "FullFrameCheck").IsChecked = true;
+        Assert.False(Get<CheckBox>(w, "MoonCheck").IsEnabled);
+        Click(w, "RunButton");
+        WaitFor(() => Get<TextBlock>(w, "StageText").Text!.StartsWith("Fatto in"));
+        Assert.Contains(" visti, 1 allineati", Get<TextBlock>(w, "ResultText").Text);
+        Assert.True(Get<CheckBox>(w, "MoonCheck").IsEnabled);
+        WaitFor(() => Rendered(w));
+        var plain = Get<Image>(w, "View").Source;
+        Get<CheckBox>(w, "MoonCheck").IsChecked = true;
+        WaitFor(() => Rendered(w) && Get<Image>(w, "View").Source != plain);
         w.Close();
     }
 
@@ -198,6 +219,7 @@ public class AppTests
             Assert.False(Localizer.English);
             Assert.Equal("it", Localizer.Saved);
             Assert.Equal("Avvia stacking", Get<Button>(opened!, "RunButton").Content);
+            WaitFor(() => Log(opened!).Contains("Lingua cambiata: filmato e parametri riaperti"));
             opened!.Close();
         }
         finally { Localizer.English = false; }

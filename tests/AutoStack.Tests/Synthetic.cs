@@ -29,6 +29,8 @@ static class Synthetic
                 idx[y, x] = (float)(12 + 170 * band * (0.45 + 0.55 * limb));
             }
         Cv2.Circle(m, new Point((int)(cx + 0.3 * r), (int)(cy - 0.2 * r)), Math.Max(2, (int)(0.12 * r)), Scalar.All(60), -1);
+        // A moon well off the disc, seen only when the whole frame is stacked.
+        Cv2.Circle(m, new Point((int)Math.Round(cx + 1.7 * r), (int)Math.Round(cy + 0.3 * r)), 2, Scalar.All(150), -1);
         return Finish(m, blur, seed);
     }
 
