@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using AutoStack.App;
@@ -27,6 +28,14 @@ public class AppTests
     static void Click(Window w, string name) => Get<Button>(w, name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     static string Log(Window w) => Get<TextBox>(w, "LogBox").Text ?? "";
     static bool Rendered(Window w) => Get<Image>(w, "View").Source != null && !Get<StackPanel>(w, "BusyPanel").IsVisible;
+
+    /// <summary>Closes the window once its analysis and any run are over, so no work of it is left to
+    /// land in the next test's session.</summary>
+    static void Close(Window w)
+    {
+        WaitFor(() => char.IsDigit(Get<TextBlock>(w, "SuggestText").Text![0]) && Get<Button>(w, "RunButton").IsEnabled);
+        w.Close();
+    }
 
     static MainWindow Open(params string[] args)
     {
@@ -82,7 +91,7 @@ public class AppTests
         Assert.True(zoom.Value > 2);   // a small stack fits well above 1:1
         Get<CheckBox>(w, "PixelCheck").IsChecked = true;
         Assert.Equal(Avalonia.Media.Imaging.BitmapInterpolationMode.None, Avalonia.Media.RenderOptions.GetBitmapInterpolationMode(Get<Image>(w, "View")));
-        w.Close();
+        Close(w);
     }
 
     [AvaloniaFact]
@@ -101,7 +110,7 @@ public class AppTests
         var plain = Get<Image>(w, "View").Source;
         Get<CheckBox>(w, "MoonCheck").IsChecked = true;
         WaitFor(() => Rendered(w) && Get<Image>(w, "View").Source != plain);
-        w.Close();
+        Close(w);
     }
 
     [AvaloniaFact]
@@ -136,7 +145,29 @@ public class AppTests
         Get<ComboBox>(w, "TargetCombo").SelectedIndex = 2;
         Assert.StartsWith("Analisi della qualità in corso", suggest.Text);
         WaitFor(() => Log(w).Contains("Analisi: superficie, allineati"));
-        w.Close();
+        Close(w);
+    }
+
+    [AvaloniaFact]
+    public void DroppedRecordingOpensAndARunCanBeCancelled()
+    {
+        var path = Synthetic.PlanetSer(Synthetic.TempDir(), count: 30);
+        var w = Open();
+        var data = new DataObject();
+        data.Set(DataFormats.Files, new[] { w.StorageProvider.TryGetFileFromPathAsync(new Uri(path)).GetAwaiter().GetResult()! });
+        w.DragDrop(new Point(700, 300), RawDragEventType.DragEnter, data, DragDropEffects.Copy);
+        w.DragDrop(new Point(700, 300), RawDragEventType.Drop, data, DragDropEffects.Copy);
+        WaitFor(() => Get<TextBlock>(w, "SuggestText").Text!.StartsWith("30 fotogrammi validi"));
+        Assert.Equal("planet.ser", Get<TextBlock>(w, "FileText").Text);
+
+        Click(w, "RunButton");
+        Assert.True(Get<Button>(w, "CancelButton").IsEnabled);
+        Click(w, "CancelButton");
+        WaitFor(() => Get<TextBlock>(w, "StageText").Text == "Annullato");
+        Assert.Contains("Stacking annullato.", Log(w));
+        Assert.True(Get<Button>(w, "RunButton").IsEnabled);
+        Assert.False(Get<Button>(w, "CancelButton").IsEnabled);
+        Close(w);
     }
 
     [AvaloniaFact]
@@ -152,7 +183,7 @@ public class AppTests
         Get<CheckBox>(w, "LimbCheck").IsChecked = false;
         Click(w, "SaveParamsButton");
         Assert.True(File.Exists(Path.ChangeExtension(path, ".tarastack")));
-        w.Close();
+        Close(w);
 
         var again = Open(path);
         WaitFor(() => Log(again).Contains("Parametri caricati da"));
@@ -162,7 +193,7 @@ public class AppTests
         Assert.Equal(1, Get<ComboBox>(again, "TargetCombo").SelectedIndex);
         Assert.False(Get<CheckBox>(again, "LimbCheck").IsChecked);
         WaitFor(() => Get<TextBlock>(again, "SuggestText").Text!.StartsWith("9 fotogrammi validi"));
-        again.Close();
+        Close(again);
     }
 
     [AvaloniaFact]
@@ -181,7 +212,7 @@ public class AppTests
         Assert.Contains("Canale R (stack allineato)", names);
         Get<ComboBox>(w, "ViewCombo").SelectedIndex = names.IndexOf("Canale B (stack allineato)");
         WaitFor(() => Rendered(w));
-        w.Close();
+        Close(w);
     }
 
     [AvaloniaFact]
@@ -220,7 +251,7 @@ public class AppTests
             Assert.Equal("it", Localizer.Saved);
             Assert.Equal("Avvia stacking", Get<Button>(opened!, "RunButton").Content);
             WaitFor(() => Log(opened!).Contains("Lingua cambiata: filmato e parametri riaperti"));
-            opened!.Close();
+            Close(opened!);
         }
         finally { Localizer.English = false; }
     }
