@@ -11,6 +11,7 @@ public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<AutoStack.App.App>()
         .UseSkia()
+        .WithInterFont()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     /// <summary>The language choice goes to a settings folder of the tests' own, never the user's.</summary>
