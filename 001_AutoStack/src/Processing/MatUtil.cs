@@ -196,8 +196,8 @@ public static class MatUtil
     public static Mat ToU8(Mat gray, double lo, double hi)
     {
         var u = new Mat();
-        // No floor on hi - lo here: equal bounds make k infinite.
-        double k = 255.0 / (hi - lo);
+        // Equal bounds leave no range to stretch: k is 0 and the output is flat.
+        double k = hi - lo > 1e-9 ? 255.0 / (hi - lo) : 0;
         gray.ConvertTo(u, OpenCvSharp.MatType.CV_8U, k, -lo * k);
         return u;
     }
