@@ -180,9 +180,13 @@ public sealed class StackPipeline
         // it. For example, quality 0.5 of the best with power 2 gives 0.25.
         var weight = keep.ToDictionary(i => i.Index, i => Math.Pow(i.Quality / q0, opt.WeightPower));
 
-        Dictionary<int, Mat> crops = LoadCrops(source, keep, sq);
+        // Read inside the try, so a cancel while reading still releases the output grids; the
+        // stacks and the mask are declared here so that a cancel or error releases them too.
+        var crops = new Dictionary<int, Mat>();
+        Mat? refStack = null, bestStack = null, classicStack = null, disk = null;
         try
         {
+            crops = LoadCrops(source, keep, sq);
             Func<int, Mat> floatCrop = i => MatUtil.ToFloat(crops[i]);
             int channels = crops[keep[0].Index].Channels();
 
@@ -191,7 +195,6 @@ public sealed class StackPipeline
             // best ones.
             List<int> refFrames = ReferenceFrames(keep, detect, nRef);
             res.RefFrames = refFrames.Count;
-            Mat refStack;
             // Two passes: the first aligns to the single best frame, the second to the gray
             // version of that first stack, which is less noisy.
             using (Mat coarse = MatUtil.ToGray32(crops[refFrames[0]]))
@@ -204,15 +207,13 @@ public sealed class StackPipeline
             }
 
             // Comparisons: the reference stack and a classic shift-and-add of all kept frames.
-            Mat? bestStack = opt.Comparison ? refStack.Clone() : null;
-            Mat? classicStack = null;
+            bestStack = opt.Comparison ? refStack.Clone() : null;
             if (opt.Comparison)
                 using (Mat classicRef = NativeGray(refStack))
                     classicStack = StackShifted(keep.Select(i => i.Index).ToList(), classicRef, floatCrop, weight, channels);
 
             res.MaxDisp = opt.MaxDispPixels ?? opt.MaxDispFraction * r;
 
-            Mat? disk = null;
             Dictionary<int, Mat>? maps = null;
             try
             {
@@ -319,6 +320,16 @@ public sealed class StackPipeline
 
             disk!.Dispose();
         }
+        catch
+        {
+            // Only a finished run hands its images on; what a cancel or error leaves is released.
+            res.Dispose();
+            refStack?.Dispose();
+            bestStack?.Dispose();
+            classicStack?.Dispose();
+            disk?.Dispose();
+            throw;
+        }
         finally
         {
             foreach (Mat m in crops.Values) m.Dispose();
@@ -389,27 +400,39 @@ public sealed class StackPipeline
             Report("analisi", total > 0 ? (double)idx / total : 0);
         }
 
-        foreach (Mat frame in source.ReadFrames())
+        try
         {
-            cancel.ThrowIfCancellationRequested();
-            // The first frame settles whether this is a planet at a telescope or a
-            // wide lunar/solar field: with Target Auto the field shape decides.
-            if (idx == 0)
+            foreach (Mat frame in source.ReadFrames())
             {
-                using Mat firstGray = MatUtil.ToGray32(frame);
-                surface = opt.Target == TargetKind.Surface
-                    || (opt.Target == TargetKind.Auto && Planet.LooksLikeSurface(firstGray));
-                if (surface)
-                    anchorSmall = Quarter(firstGray);
+                // The first frame settles whether this is a planet at a telescope or a
+                // wide lunar/solar field: with Target Auto the field shape decides.
+                if (idx == 0)
+                {
+                    using Mat firstGray = MatUtil.ToGray32(frame);
+                    surface = opt.Target == TargetKind.Surface
+                        || (opt.Target == TargetKind.Auto && Planet.LooksLikeSurface(firstGray));
+                    if (surface)
+                        anchorSmall = Quarter(firstGray);
+                }
+                batch.Add((idx++, frame));
+                // Checked once the frame is in the batch, so a cancel releases it with the rest.
+                cancel.ThrowIfCancellationRequested();
+                // Batching caps how many decoded frames are held in memory at once at 64.
+                if (batch.Count >= 64)
+                    Drain();
             }
-            batch.Add((idx++, frame));
-            // Batching caps how many decoded frames are held in memory at once at 64.
-            if (batch.Count >= 64)
+
+            if (batch.Count > 0)
                 Drain();
         }
-
-        if (batch.Count > 0)
-            Drain();
+        catch
+        {
+            // On cancel or error the frames still in the batch are released; disposing one that
+            // was already measured does nothing.
+            foreach (var item in batch)
+                item.F.Dispose();
+            throw;
+        }
 
         framesRead = idx;
         // Parallel adds arrive out of order; sorting by index restores the timeline.
@@ -547,17 +570,28 @@ public sealed class StackPipeline
         var crops = new Dictionary<int, Mat>();
         // Reading stops after the highest kept index, so frames past it are never decoded.
         int i = 0, last = keep.Max(k => k.Index);
-        foreach (Mat frame in source.ReadFrames())
+        try
         {
-            cancel.ThrowIfCancellationRequested();
-            // Every frame read is disposed; only the crop of a kept frame survives.
-            using (frame)
-                if (geos.TryGetValue(i, out PlanetGeometry g))
-                    crops[i] = Planet.Crop(frame, g.X, g.Y, S);
-            if (i % 64 == 0)
-                Report("lettura", (double)i / Math.Max(1, last));
-            if (++i > last)
-                break;
+            foreach (Mat frame in source.ReadFrames())
+            {
+                // Every frame read is disposed; only the crop of a kept frame survives.
+                using (frame)
+                {
+                    cancel.ThrowIfCancellationRequested();
+                    if (geos.TryGetValue(i, out PlanetGeometry g))
+                        crops[i] = Planet.Crop(frame, g.X, g.Y, S);
+                }
+                if (i % 64 == 0)
+                    Report("lettura", (double)i / Math.Max(1, last));
+                if (++i > last)
+                    break;
+            }
+        }
+        catch
+        {
+            // A cancel releases the crops read so far.
+            foreach (Mat m in crops.Values) m.Dispose();
+            throw;
         }
         return crops;
     }
@@ -750,46 +784,56 @@ public sealed class StackPipeline
 
         // Two-level reduction: per-thread mats (subtotal and normalization map)
         // accumulated in place, merged under the lock.
-        Parallel.ForEach(frames, Par,
-            () => (new Mat(shape, type, Scalar.All(0)), new Mat(shape, MatType.CV_32F, Scalar.All(0)), 0.0, false),
-            (i, _, local) =>
-            {
-                (Mat warped, double w, Mat? lw) = produce(i);
-                using (warped)
-                using (lw)
+        try
+        {
+            Parallel.ForEach(frames, Par,
+                () => (new Mat(shape, type, Scalar.All(0)), new Mat(shape, MatType.CV_32F, Scalar.All(0)), 0.0, false),
+                (i, _, local) =>
                 {
-                    if (lw is null)
+                    (Mat warped, double w, Mat? lw) = produce(i);
+                    using (warped)
+                    using (lw)
                     {
-                        // Uniform-weight path: the subtotal grows in place and the weight sum is a
-                        // scalar, so the per-pixel normalisation map of this thread stays
-                        // untouched.
-                        Cv2.ScaleAdd(warped, w, local.Item1, local.Item1);
-                        return (local.Item1, local.Item2, local.Item3 + w, local.Item4);
+                        if (lw is null)
+                        {
+                            // Uniform-weight path: the subtotal grows in place and the weight sum is a
+                            // scalar, so the per-pixel normalisation map of this thread stays
+                            // untouched.
+                            Cv2.ScaleAdd(warped, w, local.Item1, local.Item1);
+                            return (local.Item1, local.Item2, local.Item3 + w, local.Item4);
+                        }
+                        // The single-channel weight map is replicated into every colour plane so the
+                        // per-element multiply matches the frame's channel count.
+                        using (Mat wFrame = channels == 1 ? lw.Clone() : Merge(lw, channels))
+                        using (Mat tmp = new())
+                        {
+                            Cv2.Multiply(warped, wFrame, tmp);
+                            Cv2.Add(local.Item1, tmp, local.Item1);
+                            Cv2.Add(local.Item2, lw, local.Item2);
+                            return (local.Item1, local.Item2, local.Item3, true);
+                        }
                     }
-                    // The single-channel weight map is replicated into every colour plane so the
-                    // per-element multiply matches the frame's channel count.
-                    using (Mat wFrame = channels == 1 ? lw.Clone() : Merge(lw, channels))
-                    using (Mat tmp = new())
-                    {
-                        Cv2.Multiply(warped, wFrame, tmp);
-                        Cv2.Add(local.Item1, tmp, local.Item1);
-                        Cv2.Add(local.Item2, lw, local.Item2);
-                        return (local.Item1, local.Item2, local.Item3, true);
-                    }
-                }
-            },
-            local =>
-            {
-                lock (gate)
+                },
+                local =>
                 {
-                    Cv2.Add(total, local.Item1, total);
-                    Cv2.Add(wTotalMap, local.Item2, wTotalMap);
-                    wTotal += local.Item3;
-                    anyMap |= local.Item4;
-                }
-                local.Item1.Dispose();
-                local.Item2.Dispose();
-            });
+                    lock (gate)
+                    {
+                        Cv2.Add(total, local.Item1, total);
+                        Cv2.Add(wTotalMap, local.Item2, wTotalMap);
+                        wTotal += local.Item3;
+                        anyMap |= local.Item4;
+                    }
+                    local.Item1.Dispose();
+                    local.Item2.Dispose();
+                });
+        }
+        catch
+        {
+            // A cancel while accumulating releases the two sums.
+            total.Dispose();
+            wTotalMap.Dispose();
+            throw;
+        }
 
         if (anyMap)
         {
