@@ -238,15 +238,26 @@ namespace AutoStack.App
                 var (src, first, range) = await Task.Run(() =>
                 {
                     var opened = FrameSource.Open(path);
-                    var frame = opened.ReadFrame(0);
-                    // A source whose first frame cannot be read falls back to the first frame it yields.
-                    if (frame == null)
-                        foreach (var f in opened.ReadFrames())
-                        {
-                            frame = f;
-                            break;
-                        }
-                    return (opened, frame, MovieScale(opened, frame));
+                    OpenCvSharp.Mat? frame = null;
+                    try
+                    {
+                        frame = opened.ReadFrame(0);
+                        // A source whose first frame cannot be read falls back to the first frame it yields.
+                        if (frame == null)
+                            foreach (var f in opened.ReadFrames())
+                            {
+                                frame = f;
+                                break;
+                            }
+                        return (opened, frame, MovieScale(opened, frame));
+                    }
+                    catch
+                    {
+                        // A failed read releases the new source and its frame; the error is reported below.
+                        frame?.Dispose();
+                        opened.Dispose();
+                        throw;
+                    }
                 });
                 videoPath = path;
                 // The old movie is released only after the new one opened without throwing, so a
