@@ -590,7 +590,7 @@ public sealed class StackPipeline
         catch
         {
             // A cancel releases the crops read so far.
-            foreach (Mat m in crops.Values) m.Dispose();
+            DisposeAll(crops);
             throw;
         }
         return crops;
