@@ -10,8 +10,6 @@ using Avalonia.Platform.Storage;
 using AutoStack.IO;
 using AutoStack.Pipeline;
 using OpenCvSharp;
-using AvaloniaBitmap = Avalonia.Media.Imaging.Bitmap;
-using AvaloniaPixelFormat = Avalonia.Platform.PixelFormat;
 using Window = Avalonia.Controls.Window;
 
 namespace AutoStack.App;

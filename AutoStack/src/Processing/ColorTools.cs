@@ -33,7 +33,7 @@ public static class ColorTools
         var ch = bgr.Split();
         try
         {
-            var med = ch.Select(c => Math.Max(1e-9, (double)c.Percentile(50, diskMask))).ToArray();
+            var med = ch.Select(c => Math.Max(1e-9, c.Percentile(50, diskMask))).ToArray();
             return new WhiteBalance(med.Select(m => med[1] / m).ToArray());
         }
         finally { foreach (var c in ch) c.Dispose(); }

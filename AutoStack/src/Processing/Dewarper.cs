@@ -1,5 +1,4 @@
 using OpenCvSharp;
-using AutoStack;
 
 namespace AutoStack.Processing;
 
@@ -108,14 +107,14 @@ public sealed class Dewarper : IDisposable
         using (Prof.Time("campo: flusso LK"))
             flow.Compute(refU8, imgU8, out ex, out ey);
         var verify = Prof.Time("campo: verifica");
-        using var martU = new Mat(); using var martV = new Mat();
+        using var medianU = new Mat(); using var medianV = new Mat();
         // A 5x5 median removes isolated grid outliers before the field is tested.
-        Cv2.MedianBlur(ex, martU, 5); Cv2.MedianBlur(ey, martV, 5);
+        Cv2.MedianBlur(ex, medianU, 5); Cv2.MedianBlur(ey, medianV, 5);
         ex.Dispose(); ey.Dispose();
         var (gx, gy) = MatUtil.Grid(gray.Size());
         using var imgF = new Mat(); imgU8.ConvertTo(imgF, MatType.CV_32F);
-        using var mapX = new Mat(); Cv2.Add(gx, martU, mapX);
-        using var mapY = new Mat(); Cv2.Add(gy, martV, mapY);
+        using var mapX = new Mat(); Cv2.Add(gx, medianU, mapX);
+        using var mapY = new Mat(); Cv2.Add(gy, medianV, mapY);
         using var imgWarped = MatUtil.Remap(imgF, mapX, mapY);
         // confidenza: riduzione relativa dell'errore locale ottenuta dal warp
         double errSigma = 2 * smooth;
@@ -138,8 +137,8 @@ public sealed class Dewarper : IDisposable
         using var wnFill = MatUtil.Blur(w, fillSigma);
         Cv2.Add(wn, lam, wn);
         Cv2.Add(wnFill, lam, wnFill);
-        fx = Regularize(martU, w, wn, wnFill);
-        fy = Regularize(martV, w, wn, wnFill);
+        fx = Regularize(medianU, w, wn, wnFill);
+        fy = Regularize(medianV, w, wn, wnFill);
         using var mag = new Mat(); Cv2.Magnitude(fx, fy, mag);
         using var magEps = new Mat(); Cv2.Add(mag, 1e-6, magEps);   // guarda la divisione per zero
         // Example with maxDisp 6: a vector of length 10 gets scale 0.6 and ends at length 6; a

@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using CvPoint = OpenCvSharp.Point;
-using CvRect = OpenCvSharp.Rect;
 using Cv2 = OpenCvSharp.Cv2;
 using Mat = OpenCvSharp.Mat;
 using MatType = OpenCvSharp.MatType;
-using Scalar = OpenCvSharp.Scalar;
 using Size = OpenCvSharp.Size;
 
 namespace AutoStack.Processing;
@@ -131,8 +128,8 @@ public static class MatUtil
     /// A percentile computed on a subsample of the (float32) image.
     public static float PercentileAll(this Mat img, double p)
     {
-        // Both branches clone, so the input is never reshaped or modified.
-        using var f = img.IsContinuous() ? img.Clone() : img.Clone();
+        // A clone, so the input is never reshaped or modified.
+        using var f = img.Clone();
         using var s = f.Reshape(1, 1);
         // The stride keeps the sample near 400,000 values: a 2,000,000-pixel frame uses every 5th
         // pixel.
@@ -198,7 +195,7 @@ public static class MatUtil
         var u = new Mat();
         // Equal bounds leave no range to stretch: k is 0 and the output is flat.
         double k = hi - lo > 1e-9 ? 255.0 / (hi - lo) : 0;
-        gray.ConvertTo(u, OpenCvSharp.MatType.CV_8U, k, -lo * k);
+        gray.ConvertTo(u, MatType.CV_8U, k, -lo * k);
         return u;
     }
 

@@ -5,10 +5,8 @@ using OpenCvSharp;
 using CvSize = OpenCvSharp.Size;
 using CvPoint = OpenCvSharp.Point;
 using CvRect = OpenCvSharp.Rect;
-using CvScalar = OpenCvSharp.Scalar;
 using Cv2 = OpenCvSharp.Cv2;
 using MatType = OpenCvSharp.MatType;
-using MatIndexer = OpenCvSharp.Mat<float>;
 
 namespace AutoStack.Processing;
 
@@ -43,10 +41,10 @@ public sealed class MoonTracker : IDisposable
         // Search margin is at least 4 px and covers twice the largest expected displacement, e.g.
         // maxDisp 3.2 gives 7.
         search = Math.Max(4, (int)Math.Ceiling(2.0 * maxDisp));
-        using Mat base_ = MatUtil.Blur(refGray, Math.Max(0.8, blur));
+        using Mat refBlurred = MatUtil.Blur(refGray, Math.Max(0.8, blur));
         // Edge margin search + 4 keeps detections away from the border; localNoise is off so raw
         // top-hat residuals are thresholded.
-        foreach ((double px, double py, int rad, double _) in Find(base_, planetMask, radius, 8.0, maxMoons, search + 4, 0.02, localNoise: false))
+        foreach ((double px, double py, int rad, double _) in Find(refBlurred, planetMask, radius, 8.0, maxMoons, search + 4, 0.02, localNoise: false))
         {
             int half = rad + 3;
             int x = (int)Math.Round(px);
@@ -60,8 +58,8 @@ public sealed class MoonTracker : IDisposable
             {
                 continue;
             }
-            using Mat tpl = new Mat(base_, new CvRect(x - half, y - half, 2 * half + 1, 2 * half + 1));
-            // Cloned so the template stays valid after base_ is disposed.
+            using Mat tpl = new Mat(refBlurred, new CvRect(x - half, y - half, 2 * half + 1, 2 * half + 1));
+            // Cloned so the template stays valid after refBlurred is disposed.
             moons.Add(new Moon { X = x, Y = y, R = rad, Half = half, Template = tpl.Clone() });
         }
     }
@@ -143,7 +141,7 @@ public sealed class MoonTracker : IDisposable
             using (Mat rms = new())
             {
                 Cv2.Sqrt(sm, rms);
-                double scale = Math.Max(1e-9, (double)MatUtil.Percentile(rms, 50, sel, 2));
+                double scale = Math.Max(1e-9, MatUtil.Percentile(rms, 50, sel, 2));
                 using Mat noiseMap = new();
                 rms.ConvertTo(noiseMap, MatType.CV_32F, 1.0 / scale);
                 Cv2.Max(noiseMap, 1.0, noiseMap);

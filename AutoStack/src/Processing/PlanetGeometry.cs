@@ -1,7 +1,3 @@
-using CvSize = OpenCvSharp.Size;
-using CvPoint = OpenCvSharp.Point;
-using CvRect = OpenCvSharp.Rect;
-
 namespace AutoStack.Processing;
 
 /// Planet position, radius and half extents in reference-frame pixel
