@@ -92,11 +92,11 @@ public sealed class RgbPipeline
             // is not recorded.
             foreach (string n in new[] { "R", "B", "L" }.Where(stacks.ContainsKey))
             {
-                var aligned = AlignTo(stacks["G"], stacks[n], out var fixShift);
+                var aligned = AlignTo(stacks["G"], stacks[n], out var shift);
                 stacks[n].Dispose();
                 stacks[n] = aligned;
-                if (n == "B") result.ShiftB = fixShift;
-                if (n == "R") result.ShiftR = fixShift;
+                if (n == "B") result.ShiftB = shift;
+                if (n == "R") result.ShiftR = shift;
             }
 
             // 2. Compose the three colour images.
@@ -216,8 +216,8 @@ public sealed class RgbPipeline
     private static Mat ApplyLuminance(Mat color, Mat lum, Mat? disk)
     {
         using var gray = color.ToGray32();
-        double rgbMean = Processing.MatUtil.Mean(gray, disk);
-        double lumMean = Processing.MatUtil.Mean(lum, disk);
+        double rgbMean = MatUtil.Mean(gray, disk);
+        double lumMean = MatUtil.Mean(lum, disk);
         using var lumScaled = new Mat();
         // The luminance is scaled so its disc mean equals the colour image's; a zero or negative L
         // mean leaves it unscaled.

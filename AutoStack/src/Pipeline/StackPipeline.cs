@@ -11,11 +11,11 @@ public sealed class StackPipeline
 {
     private readonly StackOptions opt;
     private readonly IProgress<StackProgress>? progress;
-    private readonly System.Threading.CancellationToken cancel;
+    private readonly CancellationToken cancel;
     private readonly Func<IFlowEstimator> flowFactory;
 
     public StackPipeline(StackOptions options, IProgress<StackProgress>? progress = null,
-        System.Threading.CancellationToken cancel = default, Func<IFlowEstimator>? flowFactory = null)
+        CancellationToken cancel = default, Func<IFlowEstimator>? flowFactory = null)
     {
         // A null options argument falls back to defaults.
         opt = options ?? new StackOptions();
@@ -33,13 +33,13 @@ public sealed class StackPipeline
     // Output shape: the final result can be supersampled by `scale`, while the
     // registration, the deformation field and the quality maps stay at the native
     // resolution of the crop.
-    private OpenCvSharp.Size cropShape, outShape;
+    private Size cropShape, outShape;
     private double scale = 1.0;
     private bool surface;
     private double targetRadius;
-    private OpenCvSharp.Size qShape;
-    private OpenCvSharp.Mat? anchorSmall;     // quarter-resolution first frame, surface drift anchor
-    private OpenCvSharp.Mat? outGridX, outGridY;
+    private Size qShape;
+    private Mat? anchorSmall;     // quarter-resolution first frame, surface drift anchor
+    private Mat? outGridX, outGridY;
 
     private void Report(string stage, double f)
     {
@@ -53,7 +53,7 @@ public sealed class StackPipeline
     /// change and writes the duration of the finished stage on stderr.</summary>
     private static readonly bool Profile =
         Environment.GetEnvironmentVariable("AUTOSTACK_PROFILE") == "1";
-    private readonly System.Diagnostics.Stopwatch profWatch = new();
+    private readonly Stopwatch profWatch = new();
     private string? profStage;
 
     private void ProfileStage(string stage)
@@ -136,14 +136,14 @@ public sealed class StackPipeline
                 : "Pianeta non trovato in abbastanza fotogrammi."));
 
         double r = Median(detect.Select(i => i.Geo.Radius));
-        OpenCvSharp.Size sq = CropShape(detect, source.Width, source.Height);
+        Size sq = CropShape(detect, source.Width, source.Height);
 
         res.Radius = r;
         res.CropSize = sq;
 
         targetRadius = r;
         // The quality grid is one eighth of the crop per side, at least 4 cells.
-        qShape = new OpenCvSharp.Size(Math.Max(4, sq.Width / 8), Math.Max(4, sq.Height / 8));
+        qShape = new Size(Math.Max(4, sq.Width / 8), Math.Max(4, sq.Height / 8));
         PrepareOutputGrid(sq);
         res.Scale = scale;
 
@@ -305,7 +305,7 @@ public sealed class StackPipeline
                 using Mat pre = MatUtil.Blur(g32, 1.0);
                 foreach (var m in MoonTracker.Find(pre, disk!, r, 4, 12,
                              Math.Max(8, (int)(0.03 * Math.Min(pre.Width, pre.Height))), 0.003, true))
-                    res.MoonsFound.Add((m.Item1, m.Item2, m.Item3));
+                    res.MoonsFound.Add((m.X, m.Y, m.R));
             }
 
             // Sharpness at three scales, measured inside the eroded target mask
@@ -467,7 +467,7 @@ public sealed class StackPipeline
             // limb edge does not inflate the sharpness measure.
             int r = (int)Math.Round(g.Radius * 2.2);
             using Mat crop = new();
-            Cv2.GetRectSubPix(g32, new OpenCvSharp.Size(r, r), new Point2f((float)g.X, (float)g.Y), crop);
+            Cv2.GetRectSubPix(g32, new Size(r, r), new Point2f((float)g.X, (float)g.Y), crop);
             using Mat m = Planet.Disk(crop.Size(), r / 2.0, r / 2.0, 0.85 * g.Radius);
             return new FrameInfo { Index = index, Geo = g, Quality = Quality.Sharpness(crop, m, qSigma) };
         }
@@ -527,7 +527,7 @@ public sealed class StackPipeline
     private Mat? TargetMask(Mat refGray)
         => surface ? Planet.FieldMask(refGray.Size(), 2) : Planet.Mask(refGray, out _);
 
-    private OpenCvSharp.Size CropShape(List<FrameInfo> infos, int frameW, int frameH)
+    private Size CropShape(List<FrameInfo> infos, int frameW, int frameH)
     {
         if (surface)
         {
@@ -541,17 +541,17 @@ public sealed class StackPipeline
             int h = Math.Max(16, Math.Min(frameH, 2 * (int)Math.Floor(my)));
             // Both sides are rounded down to even numbers, so the crop centres on a whole pixel
             // split.
-            return new OpenCvSharp.Size(w - w % 2, h - h % 2);
+            return new Size(w - w % 2, h - h % 2);
         }
         if (opt.FullFrame)
-            return new OpenCvSharp.Size(frameW - frameW % 2, frameH - frameH % 2);
+            return new Size(frameW - frameW % 2, frameH - frameH % 2);
         double p90w = Percentile90(infos.Select(i => i.Geo.HalfWidth));
         double p90h = Percentile90(infos.Select(i => i.Geo.HalfHeight));
         // Twice the 90th-percentile half-size times the margin, rounded to an even value and
         // clamped to the frame.
         int w2 = Math.Min(frameW, (int)Math.Round(p90w * 2 * opt.CropMargin / 2) * 2);
         int h2 = Math.Min(frameH, (int)Math.Round(p90h * 2 * opt.CropMargin / 2) * 2);
-        return new OpenCvSharp.Size(w2 - w2 % 2, h2 - h2 % 2);
+        return new Size(w2 - w2 % 2, h2 - h2 % 2);
     }
 
     private static double Percentile90(IEnumerable<double> v) => Percentile(v, 0.9);
@@ -564,7 +564,7 @@ public sealed class StackPipeline
         return a.Length > 0 ? a[(int)(p * (a.Length - 1))] : 0;
     }
 
-    private Dictionary<int, Mat> LoadCrops(IFrameSource source, List<FrameInfo> keep, OpenCvSharp.Size S)
+    private Dictionary<int, Mat> LoadCrops(IFrameSource source, List<FrameInfo> keep, Size S)
     {
         Dictionary<int, PlanetGeometry> geos = keep.ToDictionary(k => k.Index, k => k.Geo);
         var crops = new Dictionary<int, Mat>();
@@ -598,11 +598,11 @@ public sealed class StackPipeline
 
     /// <summary>Output shape + sampling grids for supersampling: each output pixel maps to
     /// its position in native crop coordinates.</summary>
-    private void PrepareOutputGrid(OpenCvSharp.Size shape)
+    private void PrepareOutputGrid(Size shape)
     {
         cropShape = shape;
         scale = opt.Scale > 1 ? opt.Scale : 1.0;
-        outShape = new OpenCvSharp.Size((int)Math.Round(shape.Width * scale), (int)Math.Round(shape.Height * scale));
+        outShape = new Size((int)Math.Round(shape.Width * scale), (int)Math.Round(shape.Height * scale));
 
         (Mat gx, Mat gy) = MatUtil.Grid(outShape);
         outGridX = new Mat();
@@ -772,7 +772,7 @@ public sealed class StackPipeline
     /// <summary>Weighted accumulation over the output frames, parallel and memory-frugal.</summary>
     /// <param name="produce">Produces, per index, the warped mat + weight + optional
     ///   per-pixel weight (local mode): (warped, weight, weightMap).</param>
-    private Mat Accumulate(List<int> frames, OpenCvSharp.Size shape, int channels,
+    private Mat Accumulate(List<int> frames, Size shape, int channels,
         Func<int, (Mat Warped, double Weight, Mat? LocalWeight)> produce)
     {
         MatType type = MatType.MakeType(MatType.CV_32F, channels);
@@ -1019,23 +1019,23 @@ public sealed class StackPipeline
     private sealed class ShiftReference : IDisposable
     {
         private readonly Mat refBlur; // refGray (or its ROI), pre-blurred
-        private readonly OpenCvSharp.Rect roi;
+        private readonly Rect roi;
         private readonly bool whole;
 
         public ShiftReference(Mat refGray, bool surface)
         {
-            var full = new OpenCvSharp.Rect(0, 0, refGray.Width, refGray.Height);
+            var full = new Rect(0, 0, refGray.Width, refGray.Height);
             roi = full;
             if (!surface)
                 using (Mat? mask = Planet.Mask(refGray, out _))
                 {
                     if (mask is not null)
                     {
-                        OpenCvSharp.Rect br = Cv2.BoundingRect(mask);
+                        Rect br = Cv2.BoundingRect(mask);
                         // The margin is at least 24 px or 15% of the planet box, and the crop is
                         // kept only if it is under 80% of the frame area.
                         int margin = Math.Max(24, (int)(0.15 * Math.Max(br.Width, br.Height)));
-                        OpenCvSharp.Rect cand = new OpenCvSharp.Rect(br.X - margin, br.Y - margin,
+                        Rect cand = new Rect(br.X - margin, br.Y - margin,
                             br.Width + 2 * margin, br.Height + 2 * margin) & full;
                         if (cand.Width > 0 && cand.Height > 0 &&
                             (double)cand.Width * cand.Height < 0.8 * full.Width * full.Height)
