@@ -51,7 +51,7 @@ public partial class MainWindow : Window
         var font = HersheyFonts.HersheySimplex;
 
         // A null surface means auto-detect from the frame; true or false forces the mode.
-        if (surface ?? Processing.Planet.LooksLikeSurface(gray))
+        if (surface ?? Planet.LooksLikeSurface(gray))
         {
             var g = new Scalar(0, 200, 0);
             string txt = Localizer.T("superficie (Luna, Sole): tutto il campo");
@@ -69,7 +69,7 @@ public partial class MainWindow : Window
             return img;
         }
 
-        var sel = Processing.Planet.Detect(gray);
+        var sel = Planet.Detect(gray);
         if (sel is not PlanetGeometry p)
         {
             Cv2.PutText(img, Localizer.T("pianeta non trovato"),
@@ -287,7 +287,7 @@ public partial class MainWindow : Window
         {
             Title = Localizer.T("Carica parametri"),
             AllowMultiple = false,
-            FileTypeFilter = new[] { new FilePickerFileType(Localizer.T("Parametri TaraStack")) { Patterns = new[] { "*.tarastack", "*.autostack" } } }
+            FileTypeFilter = new[] { new FilePickerFileType(Localizer.T("Parametri TaraStack")) { Patterns = new[] { "*" + ParamsFile.Extension, "*" + ParamsFile.OldExtension } } }
         });
         // The picker may return nothing, or only non-local items; both leave the parameters
         // untouched.

@@ -383,7 +383,7 @@ namespace AutoStack.App
         private static Mat BuildView(ViewKind view, StackResult r, Mat? pv, StackOptions fo,
             double red, double blue, double lo, double hi)
         {
-            Mat Sharp(Mat an) => Finishing.Apply(an, fo);
+            Mat Sharp(Mat stack) => Finishing.Apply(stack, fo);
             // Bilanciamento cromatico solo per la visualizzazione: la luminanza,
             // e quindi le statistiche della pipeline, non cambiano.
             Mat Show(Mat img, double l, double h)
