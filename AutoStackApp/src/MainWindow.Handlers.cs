@@ -17,18 +17,18 @@ public partial class MainWindow : Window
 {
     static readonly Dictionary<ViewKind, string> ViewNames = new()
     {
-        [ViewKind.Preview] = @"Filmato originale (fotogrammi)",
-        [ViewKind.Quality] = @"Qualità dei fotogrammi (grafico)",
-        [ViewKind.DewarpSharp] = @"Stack dewarp + sharpening",
-        [ViewKind.Dewarp] = @"Stack dewarp (lineare)",
-        [ViewKind.ClassicSharp] = @"Stack classico + sharpening",
-        [ViewKind.BestSharp] = @"Stack dei migliori + sharpening",
-        [ViewKind.BestFrame] = @"Miglior fotogramma",
-        [ViewKind.Compare] = @"Confronto: classico | dewarp",
-        [ViewKind.ChannelL] = @"Canale L (stack allineato)",
-        [ViewKind.ChannelR] = @"Canale R (stack allineato)",
-        [ViewKind.ChannelG] = @"Canale G (stack allineato)",
-        [ViewKind.ChannelB] = @"Canale B (stack allineato)",
+        [ViewKind.Preview] = "Filmato originale (fotogrammi)",
+        [ViewKind.Quality] = "Qualità dei fotogrammi (grafico)",
+        [ViewKind.DewarpSharp] = "Stack dewarp + sharpening",
+        [ViewKind.Dewarp] = "Stack dewarp (lineare)",
+        [ViewKind.ClassicSharp] = "Stack classico + sharpening",
+        [ViewKind.BestSharp] = "Stack dei migliori + sharpening",
+        [ViewKind.BestFrame] = "Miglior fotogramma",
+        [ViewKind.Compare] = "Confronto: classico | dewarp",
+        [ViewKind.ChannelL] = "Canale L (stack allineato)",
+        [ViewKind.ChannelR] = "Canale R (stack allineato)",
+        [ViewKind.ChannelG] = "Canale G (stack allineato)",
+        [ViewKind.ChannelB] = "Canale B (stack allineato)",
     };
 
     async void OnOpenClick(object? s, RoutedEventArgs e) => await PickVideo();
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
         analysisCts?.Cancel();
         analysis = null;
         rangeRank = null;
-        SuggestText.Text = Localizer.T(@"Analisi della qualità in corso…");
+        SuggestText.Text = Localizer.T("Analisi della qualità in corso…");
         UseSuggestButton.IsEnabled = false;
         AnalyzeVideo(videoPath);
         if (CurrentView == ViewKind.Preview) Render();

@@ -372,7 +372,7 @@ public partial class MainWindow : Window
         Localizer.English = english;
         Localizer.Saved = english ? "en" : "it";
         // RGB channel files take precedence over a single video.
-        var files = rgbFiles is not null ? rgbFiles.Select(f => f.Item1).ToList()
+        var files = rgbFiles is not null ? rgbFiles.Select(f => f.Path).ToList()
                   : videoPath is not null ? new List<string> { videoPath }
                   : null;
         // Parameters are captured before this window closes, so the new one can reapply them.
