@@ -92,7 +92,7 @@ public sealed class MoonTracker : IDisposable
         {
             return results;
         }
-        using (var roi = new Mat(sel, new OpenCvSharp.Rect(edge, edge, refB.Width - 2 * edge, refB.Height - 2 * edge)))
+        using (var roi = new Mat(sel, new CvRect(edge, edge, refB.Width - 2 * edge, refB.Height - 2 * edge)))
         {
             roi.SetTo(Scalar.All(255));
         }
@@ -156,7 +156,7 @@ public sealed class MoonTracker : IDisposable
                     {
                         // The top-hat already subtracts background, so the threshold is offset by
                         // med.
-                        Cv2.Threshold(sig, mask, thresh - med, 255, OpenCvSharp.ThresholdTypes.Binary);
+                        Cv2.Threshold(sig, mask, thresh - med, 255, ThresholdTypes.Binary);
                         using Mat maskU8 = new();
                         mask.ConvertTo(maskU8, MatType.CV_8U);
                         Cv2.BitwiseAnd(maskU8, sel, maskU8);
@@ -170,15 +170,15 @@ public sealed class MoonTracker : IDisposable
                         var cand = new List<(double, double, int, double)>();
                         for (int i = 1; i < n; i++)
                         {
-                            int area = stats.At<int>(i, (int)OpenCvSharp.ConnectedComponentsTypes.Area);
+                            int area = stats.At<int>(i, (int)ConnectedComponentsTypes.Area);
                             if (area < 2 || area > maxComp)
                             {
                                 continue;
                             }
-                            int bx = stats.At<int>(i, (int)OpenCvSharp.ConnectedComponentsTypes.Left);
-                            int by = stats.At<int>(i, (int)OpenCvSharp.ConnectedComponentsTypes.Top);
-                            int bw = stats.At<int>(i, (int)OpenCvSharp.ConnectedComponentsTypes.Width);
-                            int bh = stats.At<int>(i, (int)OpenCvSharp.ConnectedComponentsTypes.Height);
+                            int bx = stats.At<int>(i, (int)ConnectedComponentsTypes.Left);
+                            int by = stats.At<int>(i, (int)ConnectedComponentsTypes.Top);
+                            int bw = stats.At<int>(i, (int)ConnectedComponentsTypes.Width);
+                            int bh = stats.At<int>(i, (int)ConnectedComponentsTypes.Height);
                             // Elongated blobs (aspect over about 2.5:1) are rejected as streaks or
                             // edges.
                             if (bw > 2.5 * bh + 1 || bh > 2.5 * bw + 1)
