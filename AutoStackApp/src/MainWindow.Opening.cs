@@ -287,11 +287,10 @@ namespace AutoStack.App
                 UseSuggestButton.IsEnabled = false;
                 FileText.Text = Path.GetFileName(path);
                 SourceText.Text = src.Description;
-                var info = src.Description;
                 RunButton.IsEnabled = true;
                 SaveParamsButton.IsEnabled = true;
                 Title = $"IxnoTec - {Path.GetFileName(path)}";
-                Log(Localizer.F("Aperto {0}: {1}", path, info));
+                Log(Localizer.F("Aperto {0}: {1}", path, src.Description));
 
                 // Pick up a settings file the recording was processed with before.
                 var sidecar = ParamsFile.Existing(path);
